@@ -113,11 +113,18 @@ public class Character : MonoBehaviour
         foreach (var col in GetComponentsInChildren<Collider>())
         {
             if (!col.enabled || col.isTrigger) continue;
-            Bounds b = col.bounds;
-            int before = Physics.OverlapBoxNonAlloc(b.center, b.extents, m_overlaps, Quaternion.identity, ~0, QueryTriggerInteraction.Ignore);
+            Vector3 center = col.bounds.center, half = col.bounds.extents;
+            Quaternion rot = Quaternion.identity;
+            if (col is BoxCollider box)
+            {
+                center = box.transform.TransformPoint(box.center);
+                half = Vector3.Scale(box.size, box.transform.lossyScale) * 0.5f;
+                rot = box.transform.rotation;
+            }
+            int before = Physics.OverlapBoxNonAlloc(center, half, m_overlaps, rot, ~0, QueryTriggerInteraction.Ignore);
             var already = new HashSet<Collider>();
             for (int i = 0; i < before; i++) already.Add(m_overlaps[i]);
-            int after = Physics.OverlapBoxNonAlloc(b.center + step, b.extents, m_overlaps, Quaternion.identity, ~0, QueryTriggerInteraction.Ignore);
+            int after = Physics.OverlapBoxNonAlloc(center + step, half, m_overlaps, rot, ~0, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < after; i++)
                 if (!m_overlaps[i].transform.IsChildOf(transform) && !already.Contains(m_overlaps[i])) return true;
         }
