@@ -34,9 +34,10 @@ namespace TrollTamerMod.Tests
             BaseAI troll = Spawn("Troll", Vector3.zero);
             var goal = new Vector3(10f, 0f, 5f);
             Run(0.3f, () => troll.MoveTo(Dt, goal, 1f, false));
-            float heading = Heading(troll);
-            Assert.InRange(heading, 10f, 50f);
-            Assert.True(troll.transform.position.z > 0.1f);
+            // Part way round the turn to the goal's bearing (63 deg), and walking along the heading
+            // rather than straight at the goal.
+            Assert.InRange(Heading(troll), 10f, 50f);
+            Assert.True(troll.transform.position.x < troll.transform.position.z);
 
             bool arrived = false;
             Run(15f, () => arrived |= troll.MoveTo(Dt, goal, 1f, false));
