@@ -97,6 +97,11 @@ namespace TrollTamerMod.Tests
         [InlineData("airborne")]
         [InlineData("on ship")]
         [InlineData("attacking")]
+        [InlineData("dead")]
+        [InlineData("knocked back")]
+        [InlineData("staggering")]
+        [InlineData("swimming")]
+        [InlineData("flying")]
         [InlineData("wolf")]
         public void Troll_outside_the_brake_rule_keeps_coasting(string state)
         {
@@ -106,6 +111,11 @@ namespace TrollTamerMod.Tests
             if (state == "airborne") c.SetOnGround(false);
             if (state == "on ship") c.SetStandingOnShip(new GameObject("Karve").AddComponent<Ship>());
             if (state == "attacking") c.StartAttack(null, false);
+            c.SetDead(state == "dead");
+            c.SetKnockedBack(state == "knocked back");
+            c.SetStaggering(state == "staggering");
+            c.SetSwimming(state == "swimming");
+            c.SetFlying(state == "flying");
             c.m_currentVel = new Vector3(3f, 0f, 0f);
             EngineLoop.Step(Dt);
             Assert.True(c.m_currentVel.x > 2.5f);

@@ -60,7 +60,6 @@ namespace UnityEngine
         private void Attach(Component c)
         {
             c.m_gameObject = this;
-            c.name = name;
             m_components.Add(c);
         }
 
@@ -74,10 +73,8 @@ namespace UnityEngine
                 var rt = new RectTransform();
                 m_components[m_components.IndexOf(m_transform)] = rt;
                 rt.m_gameObject = this;
-                rt.name = name;
                 rt.TakeOver(m_transform);
-                m_transform.m_destroyed = true;
-                Object.s_live.Remove(m_transform);
+                m_transform.OnDestroyed();
                 m_transform = rt;
             }
             if (typeof(Transform).IsAssignableFrom(type)) return m_transform;
@@ -90,8 +87,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => m_components.FirstOrDefault(c => !c.m_destroyed && type.IsInstanceOfType(c));
-        public T GetComponentInParent<T>() => m_transform.GetComponentInParent<T>();
-        public Component GetComponentInParent(Type type) => m_transform.GetComponentInParent(type);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_transform.GetComponentsInChildren<T>(includeInactive);
 
         internal IEnumerable<Component> Components => m_components.Where(c => !c.m_destroyed);
@@ -112,10 +107,9 @@ namespace UnityEngine
 
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject.transform;
-        public override string name { get => m_gameObject != null ? m_gameObject.name : base.name; set => base.name = value; }
+        public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
 
         public T GetComponentInParent<T>() => (T)(object)GetComponentInParent(typeof(T));
 
@@ -276,8 +270,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static class Debug

@@ -94,8 +94,6 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public static bool queriesHitTriggers { get; set; } = true;
-
         /// <summary>Transforms are read live, so there is nothing to sync.</summary>
         public static void SyncTransforms() { }
 
@@ -141,7 +139,8 @@ namespace UnityEngine
 
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction qti)
         {
-            bool triggers = qti == QueryTriggerInteraction.Collide || qti == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+            // UseGlobal follows the engine's default setting, under which queries hit triggers.
+            bool triggers = qti != QueryTriggerInteraction.Ignore;
             return Object.s_live.OfType<Collider>().Where(c => c.enabled && c.gameObject
                 && (mask & 1 << c.gameObject.layer) != 0 && (triggers || !c.isTrigger)).ToList();
         }

@@ -80,7 +80,7 @@ namespace UnityEngine
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font { name = fontname };
     }
 
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2 }
+    public enum FontStyle { Normal = 0 }
     public enum TextAnchor { UpperLeft = 0, MiddleCenter = 4 }
     public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
     public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }

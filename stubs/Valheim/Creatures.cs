@@ -71,7 +71,6 @@ public class Character : MonoBehaviour
     {
         float dt = Time.deltaTime;
         m_attackTimer -= dt;
-        if (m_dead) return;
         UpdateWalking(dt);
         UpdateMovement(dt);
     }
@@ -198,7 +197,7 @@ public class Pathfinding : MonoBehaviour
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 }
 
 public class Player : MonoBehaviour
