@@ -19,11 +19,11 @@ namespace TrollTamerMod.Tests
             m_player = new GameObject("Player").AddComponent<Player>();
         }
 
-        private static BaseAI PlatformTroll(bool routeActive, bool held = false)
+        private static BaseAI PlatformTroll(bool routeActive, bool held = false, float length = 4f)
         {
             BaseAI troll = Spawn("Troll", Vector3.zero);
             var container = troll.gameObject.AddComponent<TrollPiecesContainer>();
-            container.AttachPiece(Box("Platform", new Vector3(0f, 2.5f, 0f), new Vector3(4f, 0.5f, 4f)).AddComponent<ZNetView>());
+            container.AttachPiece(Box("Platform", new Vector3(0f, 2.5f, 0f), new Vector3(4f, 0.5f, length)).AddComponent<ZNetView>());
             troll.GetComponent<ZNetView>().GetZDO().Set(TrollWalkConstants.HashActive, routeActive);
             troll.GetComponent<Rigidbody>().isKinematic = held;
             return troll;
@@ -62,10 +62,14 @@ namespace TrollTamerMod.Tests
             Assert.True(drift < 0.05f);
         }
 
-        [Fact]
-        public void Wall_ahead_is_steered_around_to_the_goal()
+        [Theory]
+        [InlineData(4f)]
+        [InlineData(10f)]
+        public void Wall_ahead_is_steered_around_to_the_goal(float platformLength)
         {
-            BaseAI troll = PlatformTroll(false);
+            BaseAI troll = PlatformTroll(false, length: platformLength);
+            // The platform's front starts 3.5 units short of the wall, however long it is.
+            troll.transform.position = new Vector3(0f, 0f, 2f - platformLength / 2f);
             Box("Wall", new Vector3(0f, 2f, 6f), new Vector3(6f, 4f, 1f));
             Assert.True(Walk(troll, 20f));
             Assert.Empty(m_player.m_shownMessages);

@@ -475,10 +475,10 @@ public class TrollPlatformNavigator {
         blocker = null;
         BakeFootprintIfNeeded();
         float ground = GroundY(pos);
-        // The box starts just ahead of the troll's centre, offset by the half width plus 0.3, so
-        // the troll's own body is not the first hit; it is as wide as the footprint plus 0.25 on
-        // each side.
-        Vector3 origin = new Vector3(pos.x, ground + m_spanMid, pos.z) + dir * (m_boxHalfX + 0.3f);
+        // The box starts just ahead of the footprint's front, offset by the half length plus 0.3,
+        // so the troll's own body is not the first hit; it is as wide as the footprint plus 0.25
+        // on each side.
+        Vector3 origin = new Vector3(pos.x, ground + m_spanMid, pos.z) + dir * (m_boxHalfZ + 0.3f);
         Vector3 half = new Vector3(m_boxHalfX + 0.25f, m_spanHalf + 0.1f, 0.5f);
         int n = Physics.BoxCastNonAlloc(origin, half, dir, s_castHits,
             Quaternion.LookRotation(dir), length, ObstacleMask, QueryTriggerInteraction.Ignore);
