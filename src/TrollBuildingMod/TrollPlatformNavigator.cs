@@ -279,7 +279,7 @@ public class TrollPlatformNavigator {
         // out of swing range; the spot is then skipped for 30 s and the steer side flips.
         if (Time.time - m_lastLandedSwing > BreakTimeout)
         {
-            RememberFailedTree(m_break.Pos);
+            RememberFailedTree(m_break.Comp.transform.position);
             CancelBreak();
             m_steerSide = -m_steerSide;
             m_cacheValid = false;
