@@ -173,7 +173,7 @@ namespace TrollTamerMod
                 // Clears the whole vector, Y included, once horizontal speed exceeds 0.01 m/s
                 // (0.01² = 0.0001); values below that threshold are left alone.
                 if (cv.x * cv.x + cv.z * cv.z > 0.0001f)
-                    s_currentVelRef(__instance) = new Vector3(0f, 0f, 0f);
+                    s_currentVelRef(__instance) = Vector3.zero;
 
                 // Also zero the Rigidbody's current horizontal velocity in case
                 // physics still has momentum (e.g. came out of a slide). Keep
