@@ -542,8 +542,7 @@ public static class TitleMessage
             // other data is passed to the decoders unchanged.
             if (data.Length > 4 && data[0] == 0x00 && data[1] == 0x00 && data[2] == 0x01 && data[3] == 0x00)
             {
-                var extracted = ExtractIconImagePayload(data);
-                texData = extracted;
+                texData = ExtractIconImagePayload(data);
             }
 
             var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
@@ -570,10 +569,9 @@ public static class TitleMessage
                 return null;
             }
 
-            var sprite = Sprite.Create(tex,
+            return Sprite.Create(tex,
                 new Rect(0f, 0f, tex.width, tex.height),
                 new Vector2(0.5f, 0.5f), 100f);
-            return sprite;
         }
         catch (Exception)
         {
@@ -906,7 +904,7 @@ public static class TitleMessage
                 int row = y * w;
                 for (int x = 0; x < fadeW; x++)
                 {
-                    float u = (float)x / (float)fadeW;
+                    float u = (float)x / fadeW;
 
                     // SmoothStep eases the ramp so there is no hard edge at either end of the fade
                     // band.
