@@ -362,23 +362,23 @@ public static class TitleMessage
         RectTransform hintPanel = MakePanel(root, "FooterHint", 460f, 652f, 220f, 42f);
         MakeText(hintPanel, "Txt", TrollWalkLoc.T("[Esc] — close", "[Esc] — закрыть", "[Esc] — закрити", "[Esc] — cerrar"), 14, new Color(0.62f, 0.66f, 0.72f));
 
-        RectTransform sf = MakePanel(root, "HideToggle", 700f, 652f, 270f, 42f);
-        Image sfImg = sf.gameObject.AddComponent<Image>();
-        sfImg.color = new Color(1f, 1f, 1f, 0f);
-        Button sfBtn = sf.gameObject.AddComponent<Button>();
-        sfBtn.targetGraphic = sfImg;
-        ColorBlock sfc = sfBtn.colors;
-        sfc.fadeDuration = 0.08f;
-        sfc.normalColor      = new Color(1f, 1f, 1f, 0f);
-        sfc.highlightedColor = new Color(1f, 0.85f, 0.40f, 0.10f);
-        sfc.pressedColor     = new Color(1f, 0.85f, 0.40f, 0.20f);
-        sfc.selectedColor    = new Color(1f, 1f, 1f, 0.04f);
-        sfc.disabledColor    = new Color(1f, 1f, 1f, 0f);
-        sfBtn.colors = sfc;
-        Text label = MakeText(sf, "Txt", HideLabel(), 14, new Color(0.78f, 0.81f, 0.86f));
+        RectTransform toggle = MakePanel(root, "HideToggle", 700f, 652f, 270f, 42f);
+        Image toggleImg = toggle.gameObject.AddComponent<Image>();
+        toggleImg.color = new Color(1f, 1f, 1f, 0f);
+        Button toggleBtn = toggle.gameObject.AddComponent<Button>();
+        toggleBtn.targetGraphic = toggleImg;
+        ColorBlock toggleColors = toggleBtn.colors;
+        toggleColors.fadeDuration = 0.08f;
+        toggleColors.normalColor      = new Color(1f, 1f, 1f, 0f);
+        toggleColors.highlightedColor = new Color(1f, 0.85f, 0.40f, 0.10f);
+        toggleColors.pressedColor     = new Color(1f, 0.85f, 0.40f, 0.20f);
+        toggleColors.selectedColor    = new Color(1f, 1f, 1f, 0.04f);
+        toggleColors.disabledColor    = new Color(1f, 1f, 1f, 0f);
+        toggleBtn.colors = toggleColors;
+        Text label = MakeText(toggle, "Txt", HideLabel(), 14, new Color(0.78f, 0.81f, 0.86f));
         // Flips the stored preference, saves it at once, and refreshes the checkbox text. The
         // window itself stays open.
-        sfBtn.onClick.AddListener(delegate
+        toggleBtn.onClick.AddListener(delegate
         {
             int cur = PlayerPrefs.GetInt(HidePrefKey, 0);
             PlayerPrefs.SetInt(HidePrefKey, cur == 1 ? 0 : 1);
